@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 
 namespace XmlManagedMsg
@@ -17,14 +18,17 @@ namespace XmlManagedMsg
     public class XMLDecoder
     {
         /// <summary>
-        /// Fills target's public fields from xml, an element of target's type. Malformed XML throws.
+        /// Fills the public fields of target that xml, an element of target's type, holds; the others,
+        /// lists among them, keep their values. Malformed XML throws.
         /// </summary>
         public static void ReadXml(string xml, object target)
         {
-            object read = new XmlSerializer(target.GetType()).Deserialize(new StringReader(xml));
+            XElement element = XElement.Parse(xml);
+            object read = new XmlSerializer(target.GetType()).Deserialize(element.CreateReader());
             foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
-                field.SetValue(target, field.GetValue(read));
+                if (element.Element(field.Name) != null)
+                    field.SetValue(target, field.GetValue(read));
             }
         }
     }
