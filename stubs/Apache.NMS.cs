@@ -187,7 +187,7 @@ namespace Apache.NMS.ActiveMQ
                 {
                     client.ReceiveTimeout = (int)timeout.TotalMilliseconds;
                     Write(command, headers, body);
-                    answer = ReadFrame();
+                    answer = ReadFrame(stream);
                 }
                 catch (IOException e)
                 {
@@ -213,7 +213,7 @@ namespace Apache.NMS.ActiveMQ
         /// <summary>
         /// Reads one frame up to its closing NUL, passing over the blank lines between frames.
         /// </summary>
-        private string ReadFrame()
+        internal static string ReadFrame(Stream stream)
         {
             List<byte> bytes = new List<byte>();
             int b;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using Apache.NMS.ActiveMQ;
 using GALLANIX.MQ.Base;
 using Xunit;
 
@@ -59,15 +59,6 @@ sealed class Subscriber : IDisposable
 
     private string Read()
     {
-        List<byte> bytes = new List<byte>();
-        int b;
-        while ((b = stream.ReadByte()) != 0)
-        {
-            if (b < 0)
-                throw new IOException("The broker closed the connection");
-            if (bytes.Count > 0 || b != '\n')
-                bytes.Add((byte)b);
-        }
-        return Encoding.UTF8.GetString(bytes.ToArray());
+        return StompConnection.ReadFrame(stream);
     }
 }
