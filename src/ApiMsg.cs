@@ -45,6 +45,7 @@ namespace CVApi.Message
         {
             public List<CvEntitiesMsg.UserEntity> users;
             public List<CvEntitiesMsg.UserGroupEntity> userGroups;
+            public List<CvEntitiesMsg.UserGroupEntity> externalGroups;
             public AppMsg.MobileAppPushNotificationPriority msgPriority;
             public DM2ClientType appType;
             public string title;

@@ -42,9 +42,6 @@ namespace GALLANIX.MQ.Client
                     logger.DebugLvl(METHOD_NAME, 1, "Failed to unserialize incoming request XML for mobile push notification. Aborting.");
                     return;
                 }
-                // A request that carries only externalGroups passes this check, but only users and
-                // userGroups are forwarded below, so SendMobilePushNotificationToActiveMQ then
-                // returns because both are null.
                 if (@params.users == null && @params.userGroups == null && @params.externalGroups == null)
                 {
                     logger.DebugLvl(METHOD_NAME, 1, "Failed to find any target subscriber list information in request.");
@@ -52,7 +49,7 @@ namespace GALLANIX.MQ.Client
                 }
 
                 logger.DebugLvl(METHOD_NAME, 5, "Sending request to SendMobilePushNotificationToActiveMQ() to dump notification on  ActiveMQ ");
-                SendMobilePushNotificationToActiveMQ(@params.users, @params.userGroups, @params.appType, @params.msgPriority, @params.title, @params.msgStr, @params.xmlStr, @params.notificationType);
+                SendMobilePushNotificationToActiveMQ(@params.users, @params.userGroups, @params.externalGroups, @params.appType, @params.msgPriority, @params.title, @params.msgStr, @params.xmlStr, @params.notificationType);
             }
             catch (Exception e)
             {
@@ -64,7 +61,7 @@ namespace GALLANIX.MQ.Client
         /// Sends non-persistently with a time to live of DEFAULT_TIME_TO_LIVE minutes, so a
         /// notification not delivered within 10 minutes expires on the broker.
         /// </summary>
-        internal static void SendMobilePushNotificationToActiveMQ(List<CvEntitiesMsg.UserEntity> users, List<CvEntitiesMsg.UserGroupEntity> userGroups, ApiMsg.DM2ClientType appType, AppMsg.MobileAppPushNotificationPriority msgPriority, string title, string msgStr, string xmlStr, ApiMsg.MobilePushNotificationType notificationType)
+        internal static void SendMobilePushNotificationToActiveMQ(List<CvEntitiesMsg.UserEntity> users, List<CvEntitiesMsg.UserGroupEntity> userGroups, List<CvEntitiesMsg.UserGroupEntity> externalGroups, ApiMsg.DM2ClientType appType, AppMsg.MobileAppPushNotificationPriority msgPriority, string title, string msgStr, string xmlStr, ApiMsg.MobilePushNotificationType notificationType)
         {
             // Looked up before the try block, so an exception from the lookup reaches the caller
             // instead of the catch below.
@@ -78,7 +75,7 @@ namespace GALLANIX.MQ.Client
                     return;
                 }
 
-                if( users == null && userGroups == null)
+                if( users == null && userGroups == null && externalGroups == null)
                 {
                     logger.DebugLvl("MessageNotifier::SendMobilePushNotificationToActiveMQ", 2, "No target entities found to create XML request for Active MQ");
                     return;
@@ -93,6 +90,9 @@ namespace GALLANIX.MQ.Client
 
                 if(userGroups != null)
                     notificationMsg.userGroups = userGroups;
+
+                if(externalGroups != null)
+                    notificationMsg.externalGroups = externalGroups;
 
                 notificationMsg.msgPriority = msgPriority;
                 notificationMsg.appType = appType;

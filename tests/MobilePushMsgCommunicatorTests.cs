@@ -33,16 +33,18 @@ public class MobilePushMsgCommunicatorTests
     }
 
     [Fact]
-    public void RequestsWithoutTargetsOrMalformedSendNothing()
+    public void RequestsWithoutTargetsOrMalformedSendNothingAndExternalGroupsAreTargets()
     {
         using Subscriber subscriber = Subscriber.ConsumerOf("VirtualTopic.MobileDevice");
 
         MobilePushMsgCommunicator.SendMobilePushMsgToSubscribers(null);
         MobilePushMsgCommunicator.SendMobilePushMsgToSubscribers("<SendMessageToMobileAppReq><title>no one</title></SendMessageToMobileAppReq>");
         MobilePushMsgCommunicator.SendMobilePushMsgToSubscribers("<SendMessageToMobileAppReq><users>");
-        MobilePushMsgCommunicator.SendMobilePushMsgToSubscribers(request);
+        MobilePushMsgCommunicator.SendMobilePushMsgToSubscribers("<SendMessageToMobileAppReq><externalGroups><UserGroupEntity><userGroupName>partners</userGroupName></UserGroupEntity></externalGroups></SendMessageToMobileAppReq>");
 
-        // The first notification to arrive is the one with targets.
-        Assert.Contains("<title>Backup finished</title>", subscriber.Receive().body);
+        // The first notification to arrive is the one with targets, here only an external group.
+        ApiMsg.MobileAppPushNotification notification = new ApiMsg.MobileAppPushNotification();
+        XMLDecoder.ReadXml(subscriber.Receive().body, notification);
+        Assert.Equal("partners", Assert.Single(notification.externalGroups).userGroupName);
     }
 }
