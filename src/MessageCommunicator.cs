@@ -241,7 +241,7 @@ namespace GALLANIX.MQ.Client
                 msg.ReplyTo = tempQueue as ActiveMQDestination;
 
                 logger.DebugLvl("SendMessageToTopicSessionInfo",
-                    DEFAULT_TIME_TO_LIVE,
+                    MQLogLevel.LOG_WITH_INFO,
                     "Sending message: [{0}] to topic: [{1}] at: [{2}]",
                     msg, topicName, topicAddress);
 
