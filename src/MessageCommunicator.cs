@@ -459,33 +459,42 @@ namespace GALLANIX.MQ.Client
 
             ConnectionFactory factory = new ConnectionFactory(topicAddress);
             IConnection connection = factory.CreateConnection();
-            // Connection requests time out after 3 seconds, producer requests after 10.
-            connection.RequestTimeout = new TimeSpan(0,0,3); //3 seconds to retry Connection
-            // A new GUID gives each connection a unique client id, since one broker may hold
-            // several connections from this process.
-            connection.ClientId = Guid.NewGuid().ToString();
-            connection.Start();
-            ISession session = connection.CreateSession();
-            ITopic topic = session.GetTopic(topicName);
-            IMessageProducer producer = session.CreateProducer();
-            ITemporaryQueue tempQueue = session.CreateTemporaryQueue();
-            producer.RequestTimeout = new TimeSpan(0,0,10); //10 seconds to retry producer
+            try
+            {
+                // Connection requests time out after 3 seconds, producer requests after 10.
+                connection.RequestTimeout = new TimeSpan(0,0,3); //3 seconds to retry Connection
+                // A new GUID gives each connection a unique client id, since one broker may hold
+                // several connections from this process.
+                connection.ClientId = Guid.NewGuid().ToString();
+                connection.Start();
+                ISession session = connection.CreateSession();
+                ITopic topic = session.GetTopic(topicName);
+                IMessageProducer producer = session.CreateProducer();
+                ITemporaryQueue tempQueue = session.CreateTemporaryQueue();
+                producer.RequestTimeout = new TimeSpan(0,0,10); //10 seconds to retry producer
 
-            TopicSessionInfo topicSessionInfo = new TopicSessionInfo
-            {
-                producer = producer,
-                session = session,
-                topic = topic,
-                tempQueue = tempQueue,
-                connection = connection
-            };
-            // If an entry already exists, the new objects are returned but not cached, and their
-            // connection is never closed here.
-            if (!producerMap[currentThreadId].ContainsKey(idString))
-            {
-                producerMap[currentThreadId].GetOrAdd(idString, topicSessionInfo);
+                TopicSessionInfo topicSessionInfo = new TopicSessionInfo
+                {
+                    producer = producer,
+                    session = session,
+                    topic = topic,
+                    tempQueue = tempQueue,
+                    connection = connection
+                };
+                // If an entry already exists, the new objects are returned but not cached, and their
+                // connection is never closed here.
+                if (!producerMap[currentThreadId].ContainsKey(idString))
+                {
+                    producerMap[currentThreadId].GetOrAdd(idString, topicSessionInfo);
+                }
+                return topicSessionInfo;
             }
-            return topicSessionInfo;
+            catch
+            {
+                // Nothing else holds the new connection, so a failed start closes it here.
+                connection.Close();
+                throw;
+            }
         }
     }
 }
