@@ -22,7 +22,7 @@ namespace GALLANIX.MQ.Client
         /// <summary>
         /// Guards the lazy lookup of qClientIdLocal and qClientIdServer.
         /// </summary>
-        private static object obj = new object();
+        private static object clientIdLock = new object();
         private const int DEFAULT_TIME_TO_LIVE = 10;
         static Dictionary<int, DateTime> initializedMatchers = new Dictionary<int, DateTime>();
         static object initializedMatchersObj = new object();
@@ -63,7 +63,7 @@ namespace GALLANIX.MQ.Client
         {
             try
             {
-                lock (obj)
+                lock (clientIdLock)
                 {
                     //Find out the client id if not found already 
                     if (qClientIdLocal == 0)
@@ -100,7 +100,7 @@ namespace GALLANIX.MQ.Client
 
             try
             {
-                lock (obj)
+                lock (clientIdLock)
                 {
                     //Find out the client id if not found already 
                     if (qClientIdServer == 0)
@@ -140,7 +140,7 @@ namespace GALLANIX.MQ.Client
 
             try
             {
-                lock (obj)
+                lock (clientIdLock)
                 {
                     //Find out the client id if not found already 
                     if (qClientIdLocal == 0)
