@@ -39,12 +39,10 @@ namespace GALLANIX.MQ.Client
 
         public static void SendPushMessage(int qClientId, ApiMsg.SubscriptionType type, ApiMsg.DM2ClientType consoleType, string pushMessage, double timeToLive = DEFAULT_TIME_TO_LIVE)
         {
-            string mQueueAddress;
-            mQueueAddress = MQInfo.Instance.GetQConnectionString(qClientId);
-            string topicName;
+            string mQueueAddress = MQInfo.Instance.GetQConnectionString(qClientId);
             // The topic name is "<console type>.<subscription type string>", sent non-persistently
             // and failing silently.
-            topicName = String.Format("{0}.{1}", consoleType.ToString(), QEnumCache.Instance.GetStringForType(type));
+            string topicName = String.Format("{0}.{1}", consoleType, QEnumCache.Instance.GetStringForType(type));
             SendPushMessage(mQueueAddress, topicName, pushMessage, false, timeToLive, true);
         }
 
@@ -398,14 +396,13 @@ namespace GALLANIX.MQ.Client
         internal static TopicSessionInfo InvalidateProducer(string topicAddress,
                     string topicName)
         {
-            NotifierLogger logger = new NotifierLogger();
             try
             {
                 int currentThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
                 // "|||" separates address and topic in the key, so a different address/topic split
                 // can never share an entry.
                 string idString = string.Format("{0}|||{1}", topicAddress, topicName);
-                TopicSessionInfo topicSessionInfo = new TopicSessionInfo();
+                TopicSessionInfo topicSessionInfo;
                 // If there exist a mapping in the producerdictionary with the same topic and the same queue address, 
                 // then use the existing combination.
                 if (producerMap.ContainsKey(currentThreadId) && producerMap[currentThreadId].ContainsKey(idString))
