@@ -32,19 +32,19 @@ namespace GALLANIX.MQ.Client
                 logger.DebugLvl(METHOD_NAME, 2, "Recieved request for SendMobilePushMsgToSubscribers");
                 if (SendMessageToMobileDeviceReqXml == null)
                 {
-                    logger.DebugLvl(METHOD_NAME, 1, "Invalid Request XML send. Aborting sending message to users..");
+                    logger.DebugLvl(METHOD_NAME, MQLogLevel.LOG_ERROR, "Invalid Request XML send. Aborting sending message to users..");
                     return;
                 }
                 ApiMsg.SendMessageToMobileAppReq @params = new ApiMsg.SendMessageToMobileAppReq();
                 XMLDecoder.ReadXml(SendMessageToMobileDeviceReqXml, @params);
                 if (@params == null)
                 {
-                    logger.DebugLvl(METHOD_NAME, 1, "Failed to unserialize incoming request XML for mobile push notification. Aborting.");
+                    logger.DebugLvl(METHOD_NAME, MQLogLevel.LOG_ERROR, "Failed to unserialize incoming request XML for mobile push notification. Aborting.");
                     return;
                 }
                 if (@params.users == null && @params.userGroups == null && @params.externalGroups == null)
                 {
-                    logger.DebugLvl(METHOD_NAME, 1, "Failed to find any target subscriber list information in request.");
+                    logger.DebugLvl(METHOD_NAME, MQLogLevel.LOG_ERROR, "Failed to find any target subscriber list information in request.");
                     return;
                 }
 
@@ -108,11 +108,11 @@ namespace GALLANIX.MQ.Client
                 if(notificationMsgXml != null && notificationMsgXml.Length > 0)
                     PushMessageCommunicator.SendPushMessage(QConnAddress, topicName, notificationMsgXml, false, DEFAULT_TIME_TO_LIVE);
                 else
-                    logger.DebugLvl("MessageNotifier::SendMobilePushNotificationToActiveMQ", 1, "Failed to serialize message of type [MobileAppPushNotification]. Aborting");
+                    logger.DebugLvl("MessageNotifier::SendMobilePushNotificationToActiveMQ", MQLogLevel.LOG_ERROR, "Failed to serialize message of type [MobileAppPushNotification]. Aborting");
             }
             catch (Exception e)
             {
-                logger.DebugLvl("MessageNotifier::SendMobilePushNotificationToActiveMQ", 1, "Error in sending message to topic:[{0}] at:[{1}]", topicName, QConnAddress);
+                logger.DebugLvl("MessageNotifier::SendMobilePushNotificationToActiveMQ", MQLogLevel.LOG_ERROR, "Error in sending message to topic:[{0}] at:[{1}]", topicName, QConnAddress);
                 logger.LogException("MessageNotifier::SendMobilePushNotificationToActiveMQ", e);
             }
         }      
