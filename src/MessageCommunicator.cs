@@ -407,9 +407,8 @@ namespace GALLANIX.MQ.Client
                 // then use the existing combination.
                 if (producerMap.ContainsKey(currentThreadId) && producerMap[currentThreadId].ContainsKey(idString))
                 {
-                    // TryGetValue and TryRemove are separate steps, so another thread using the
-                    // same managed thread id could not interleave, and the connection read here is
-                    // the one removed.
+                    // TryGetValue and TryRemove are separate steps, but only this thread uses its
+                    // entries, so the connection read here is the one removed.
                     producerMap[currentThreadId].TryGetValue(idString, out topicSessionInfo);
                     IConnection connection = topicSessionInfo != null ? topicSessionInfo.connection : null;
                     producerMap[currentThreadId].TryRemove(idString, out topicSessionInfo);
